@@ -13,7 +13,7 @@ using NLog;
 
 using CydeRex.Common;
 
-using ICSharpCode.SharpZipLib.Checksums;
+using ICSharpCode.SharpZipLib.Checksum;
 using ICSharpCode.SharpZipLib.Zip;
 
 namespace CydeRex
