@@ -82,9 +82,7 @@ namespace CydeRex
                 if (files.Count == 0)
                 {
                     _log.Info("No files to process.");
-                    // This returns from the whole run, so any further matching importer in the
-                    // list is not processed.
-                    return 0;
+                    continue;
                 }
 
                 // otherwise, try to process
@@ -231,7 +229,7 @@ namespace CydeRex
             string[] files = Directory.GetFiles(path, fileSpec);
             List<string> targetFiles = new List<string>();
             for (int i = 0; i < files.Length; i++)
-                targetFiles.Add(Path.Combine(path, files[i]));
+                targetFiles.Add(files[i]);
             // Files are imported in sorted name order.
             targetFiles.Sort();
             return targetFiles;
@@ -295,8 +293,9 @@ namespace CydeRex
                             }
                         }
                 }
-                catch
+                catch (Exception e)
                 {
+                    _log.Error(e, String.Format("failed to scan '{0}'", assemblyName));
                 }
             }
             return targetTypes;
