@@ -70,9 +70,9 @@ namespace CydeRex
                 return 0;
             }
 
-            foreach (Type fi in fileImporters)
+            foreach (Type importerType in fileImporters)
             {
-                IFileImporter fileImporter = Activator.CreateInstance(fi) as IFileImporter;
+                IFileImporter fileImporter = Activator.CreateInstance(importerType) as IFileImporter;
 
                 List<string> files = GetFilesToProcess(fileImporter.ImportPath, fileImporter.ImportFilespec);
                 // The plugin supplies files itself only when the folder scan found none and it
@@ -90,18 +90,18 @@ namespace CydeRex
                 int counter = 0;
                 foreach (string file in files)
                 {
-                    FileInfo fi2 = new FileInfo(file);
+                    FileInfo fileInfo = new FileInfo(file);
 
                     // Check for zero'byte files
-                    if (fi2.Length == 0)
+                    if (fileInfo.Length == 0)
                     {
-                        _log.Info(string.Format("0-byte file skipped [{0}]", fi2.Name));
+                        _log.Info(string.Format("0-byte file skipped [{0}]", fileInfo.Name));
                         if (fileImporter.DeleteEmptyFile)
                         {
                             try
                             {
-                                File.Delete(fi2.FullName);
-                                _log.Trace(String.Format("deleted '{0}'", fi2.FullName));
+                                File.Delete(fileInfo.FullName);
+                                _log.Trace(String.Format("deleted '{0}'", fileInfo.FullName));
                             }
                             catch (Exception e)
                             {
@@ -113,10 +113,10 @@ namespace CydeRex
 
                     // Process/import the file
                     counter++;
-                    _log.Info(String.Format("({0:n0}/{1:n0}) {2} ({3:n0})", counter, files.Count, fi2.Name,
-                        fi2.Length.Bytes().Humanize("#.#")));
+                    _log.Info(String.Format("({0:n0}/{1:n0}) {2} ({3:n0})", counter, files.Count, fileInfo.Name,
+                        fileInfo.Length.Bytes().Humanize("#.#")));
                     Stopwatch sw = Stopwatch.StartNew();
-                    ServiceResult result = fileImporter.ImportFile(fi2);
+                    ServiceResult result = fileImporter.ImportFile(fileInfo);
                     sw.Stop();
                     // Only Hours, Minutes and Seconds are shown, so any whole days of elapsed time
                     // are left out.
@@ -133,11 +133,11 @@ namespace CydeRex
                             _log.Info(String.Format("created archive folder '{0}'", archiveFolder));
                         }
 
-                        if (fi2.Extension.ToLower() != ".zip")
+                        if (fileInfo.Extension.ToLower() != ".zip")
                         {
                             string targetFile = Path.Combine(archiveFolder,
-                                string.Format("{0}.zip", fi2.Name));
-                            _log.Info(String.Format("zipping '{0}' to '{1}'", fi2.Name,
+                                string.Format("{0}.zip", fileInfo.Name));
+                            _log.Info(String.Format("zipping '{0}' to '{1}'", fileInfo.Name,
                                 targetFile));
                             ZipFile(file, targetFile);
                             // The source is deleted only after ZipFile returns, so an exception
@@ -146,7 +146,7 @@ namespace CydeRex
                         }
                         else
                         {
-                            string targetFile = Path.Combine(archiveFolder, fi2.Name);
+                            string targetFile = Path.Combine(archiveFolder, fileInfo.Name);
                             int suffix = 0;
                             while (File.Exists(targetFile))
                             {
@@ -154,7 +154,7 @@ namespace CydeRex
                                 // Keeps an earlier archive of the same zip by adding today's date
                                 // and a counter, e.g. "data.zip" becomes "data.<yyyyMMdd>.1.zip",
                                 // then ".2" and so on until the name is free.
-                                targetFile = string.Format("{0}.{1:yyyyMMdd}.{2}{3}", Path.GetFileNameWithoutExtension(fi2.FullName), DateTime.Today, suffix, fi2.Extension);
+                                targetFile = string.Format("{0}.{1:yyyyMMdd}.{2}{3}", Path.GetFileNameWithoutExtension(fileInfo.FullName), DateTime.Today, suffix, fileInfo.Extension);
                                 targetFile = Path.Combine(archiveFolder, targetFile);
                             }
 
