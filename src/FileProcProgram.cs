@@ -176,12 +176,12 @@ namespace CydeRex
             if (File.Exists(zipFile))
             {
                 bool found = true;
-                int letter = 65;
+                char letter = 'A';
                 do
                 {
-                    // Tries suffixes ^A, ^B and so on (letter 65 is 'A') until a free name is
+                    // Tries suffixes ^A, ^B and so on until a free name is
                     // found, e.g. "sales.csv.zip" becomes "sales.csv^A.zip".
-                    string suffix = String.Format("{0}^{1}{2}", Path.GetFileNameWithoutExtension(zipFileInfo.Name), (char)letter, zipFileInfo.Extension);
+                    string suffix = String.Format("{0}^{1}{2}", Path.GetFileNameWithoutExtension(zipFileInfo.Name), letter, zipFileInfo.Extension);
                     zipFile = Path.Combine(zipFileInfo.Directory.FullName, suffix);
 
                     found = File.Exists(zipFile);
