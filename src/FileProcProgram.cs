@@ -181,8 +181,8 @@ namespace CydeRex
                 {
                     // Tries suffixes ^A, ^B and so on until a free name is
                     // found, e.g. "sales.csv.zip" becomes "sales.csv^A.zip".
-                    string suffix = String.Format("{0}^{1}{2}", Path.GetFileNameWithoutExtension(zipFileInfo.Name), letter, zipFileInfo.Extension);
-                    zipFile = Path.Combine(zipFileInfo.Directory.FullName, suffix);
+                    string suffixedName = String.Format("{0}^{1}{2}", Path.GetFileNameWithoutExtension(zipFileInfo.Name), letter, zipFileInfo.Extension);
+                    zipFile = Path.Combine(zipFileInfo.Directory.FullName, suffixedName);
 
                     found = File.Exists(zipFile);
                     letter++;
